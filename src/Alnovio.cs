@@ -19,10 +19,10 @@ namespace Mypay
     {
         #region API URL
 
-        private string testReserveAgentURL = "https://pay.usecase.cc/api/agent";
-        private string testPaymentURL = "https://pay.usecase.cc/api/open";
-        private string ReserveAgentURL = "https://ka.mypay.tw/api/agent";
-        private string PaymentURL = "https://ka.mypay.tw/api/open";
+        private string testReserveAgentURL = (Environment.GetEnvironmentVariable("MYPAY_TEST_HOST") ?? "https://pay.usecase.cc") + "/api/agent";
+        private string testPaymentURL = (Environment.GetEnvironmentVariable("MYPAY_TEST_HOST") ?? "https://pay.usecase.cc") + "/api/open";
+        private string ReserveAgentURL = (Environment.GetEnvironmentVariable("MYPAY_HOST") ?? "https://ka.mypay.tw") + "/api/agent";
+        private string PaymentURL = (Environment.GetEnvironmentVariable("MYPAY_HOST") ?? "https://ka.mypay.tw") + "/api/open";
         #endregion
         #region ServiceRequest
 
