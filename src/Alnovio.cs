@@ -591,7 +591,7 @@ namespace Mypay
                 httpWebRequest.Method = "POST";
                 httpWebRequest.ContentType = "application/x-www-form-urlencoded";
                 // '設定Method和格式
-                productCategory = "{\\\"ewCode\\\":\\\"" + cCode + "\\\"}";
+                productCategory = "{\"ewCode\":\"" + cCode + "\"}";
                 string rawData = JsonConvert.SerializeObject(
                         GetRawData(
                             cTradeno,
@@ -697,7 +697,7 @@ namespace Mypay
                 httpWebRequest.Method = "POST";
                 httpWebRequest.ContentType = "application/x-www-form-urlencoded";
                 // '設定Method和格式
-                productCategory = "{\\\"wechatCode\\\":\\\"" + cCode + "\\\"}";
+                productCategory = "{\"wechatCode\":\"" + cCode + "\"}";
                 string rawData = JsonConvert.SerializeObject(
                         GetRawData(
                             cTradeno,
@@ -802,7 +802,7 @@ namespace Mypay
                 httpWebRequest.Method = "POST";
                 httpWebRequest.ContentType = "application/x-www-form-urlencoded";
                 // '設定Method和格式
-                productCategory = "{\\\"alipayCode\\\":\\\"" + cCode + "\\\"}";
+                productCategory = "{\"alipayCode\":\"" + cCode + "\"}";
                 string rawData = JsonConvert.SerializeObject(
                         GetRawData(
                             cTradeno,
@@ -954,9 +954,13 @@ namespace Mypay
                     responseStr = responseStreamReader.ReadToEnd();
 
                 post_result = parse_response_Return(responseStr);
-                var sw = new StreamWriter(@"c:\temp\return.txt");
-                sw.WriteLine(responseStr);
-                sw.Dispose();
+                try
+                {
+                    var sw = new StreamWriter(@"c:\temp\return.txt");
+                    sw.WriteLine(responseStr);
+                    sw.Dispose();
+                }
+                catch (Exception) { } // 紀錄檔寫不進去時，已完成的退款結果照樣回傳
             }
             catch (Exception ex) {
                 post_result = "XXXX";

@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text.Json.Nodes;
 using Mypay;
 using MypayGateway;
 using Xunit;
@@ -59,7 +62,7 @@ namespace Mypay.Tests
             Assert.Equal("T-" + method, charge.OrderId);
             Assert.Equal(100m, charge.Cost);
             Assert.Equal(pfn, charge.Pfn);
-            Assert.Contains("CODE-" + pfn, charge.DataJson);
+            Assert.Equal("CODE-" + pfn, (string)JsonNode.Parse(charge.DataJson).AsObject().First().Value);
         }
 
         [Fact]
@@ -70,7 +73,18 @@ namespace Mypay.Tests
 
             Assert.Equal("B401/transaction key does not match",
                 pay.tranReturnPay("S001", "wrong-key", Gateways.StoreKey, charge[3], 100, "", 0, 0));
-            string[] refund = pay.tranReturnPay("S001", charge[2], Gateways.StoreKey, charge[3], 100, "", 0, 0).Split('/');
+            // A refund log that can't be written doesn't turn the completed refund into XXXX.
+            File.Delete(@"c:\temp\return.txt");
+            Directory.CreateDirectory(@"c:\temp\return.txt");
+            string[] refund;
+            try
+            {
+                refund = pay.tranReturnPay("S001", charge[2], Gateways.StoreKey, charge[3], 100, "", 0, 0).Split('/');
+            }
+            finally
+            {
+                Directory.Delete(@"c:\temp\return.txt");
+            }
             Assert.Equal(new[] { "B200", charge[2] }, new[] { refund[0], refund[2] });
             Assert.Equal(4, refund.Length);
             Assert.NotEmpty(refund[3]);
