@@ -120,8 +120,8 @@ namespace Mypay
                 }
                 var Value = Encoding.UTF8.GetBytes(param);
 
-                using (var httpRequesstStream = httpWebRequest.GetRequestStream())
-                    httpRequesstStream.Write(Value, 0, Value.Length);
+                using (var httpRequestStream = httpWebRequest.GetRequestStream())
+                    httpRequestStream.Write(Value, 0, Value.Length);
 
                 string responseStr = "";
                 using (var response = httpWebRequest.GetResponse())
@@ -222,8 +222,8 @@ namespace Mypay
                 }
                 var Value = Encoding.UTF8.GetBytes(param);
 
-                using (var httpRequesstStream = httpWebRequest.GetRequestStream())
-                    httpRequesstStream.Write(Value, 0, Value.Length);
+                using (var httpRequestStream = httpWebRequest.GetRequestStream())
+                    httpRequestStream.Write(Value, 0, Value.Length);
 
                 string responseStr = "";
                 using (var response = httpWebRequest.GetResponse())
@@ -325,8 +325,8 @@ namespace Mypay
                 }
                 var Value = Encoding.UTF8.GetBytes(param);
 
-                using (var httpRequesstStream = httpWebRequest.GetRequestStream())
-                    httpRequesstStream.Write(Value, 0, Value.Length);
+                using (var httpRequestStream = httpWebRequest.GetRequestStream())
+                    httpRequestStream.Write(Value, 0, Value.Length);
 
                 string responseStr = "";
                 using (var response = httpWebRequest.GetResponse())
@@ -426,8 +426,8 @@ namespace Mypay
                 }
                 var Value = Encoding.UTF8.GetBytes(param);
 
-                using (var httpRequesstStream = httpWebRequest.GetRequestStream())
-                    httpRequesstStream.Write(Value, 0, Value.Length);
+                using (var httpRequestStream = httpWebRequest.GetRequestStream())
+                    httpRequestStream.Write(Value, 0, Value.Length);
 
                 string responseStr = "";
                 using (var response = httpWebRequest.GetResponse())
@@ -530,8 +530,8 @@ namespace Mypay
                 }
                 var Value = Encoding.UTF8.GetBytes(param);
 
-                using (var httpRequesstStream = httpWebRequest.GetRequestStream())
-                    httpRequesstStream.Write(Value, 0, Value.Length);
+                using (var httpRequestStream = httpWebRequest.GetRequestStream())
+                    httpRequestStream.Write(Value, 0, Value.Length);
 
                 string responseStr = "";
                 using (var response = httpWebRequest.GetResponse())
@@ -636,8 +636,8 @@ namespace Mypay
                 }
                 var Value = Encoding.UTF8.GetBytes(param);
 
-                using (var httpRequesstStream = httpWebRequest.GetRequestStream())
-                    httpRequesstStream.Write(Value, 0, Value.Length);
+                using (var httpRequestStream = httpWebRequest.GetRequestStream())
+                    httpRequestStream.Write(Value, 0, Value.Length);
 
                 string responseStr = "";
                 using (var response = httpWebRequest.GetResponse())
@@ -740,8 +740,8 @@ namespace Mypay
                 }
                 var Value = Encoding.UTF8.GetBytes(param);
 
-                using (var httpRequesstStream = httpWebRequest.GetRequestStream())
-                    httpRequesstStream.Write(Value, 0, Value.Length);
+                using (var httpRequestStream = httpWebRequest.GetRequestStream())
+                    httpRequestStream.Write(Value, 0, Value.Length);
 
                 string responseStr = "";
                 using (var response = httpWebRequest.GetResponse())
@@ -845,8 +845,8 @@ namespace Mypay
                 }
                 var Value = Encoding.UTF8.GetBytes(param);
 
-                using (var httpRequesstStream = httpWebRequest.GetRequestStream())
-                    httpRequesstStream.Write(Value, 0, Value.Length);
+                using (var httpRequestStream = httpWebRequest.GetRequestStream())
+                    httpRequestStream.Write(Value, 0, Value.Length);
 
                 string responseStr = "";
                 using (var response = httpWebRequest.GetResponse())
@@ -945,8 +945,8 @@ namespace Mypay
                 }
                 var Value = Encoding.UTF8.GetBytes(param);
 
-                using (var httpRequesstStream = httpWebRequest.GetRequestStream())
-                    httpRequesstStream.Write(Value, 0, Value.Length);
+                using (var httpRequestStream = httpWebRequest.GetRequestStream())
+                    httpRequestStream.Write(Value, 0, Value.Length);
 
                 string responseStr = "";
                 using (var response = httpWebRequest.GetResponse())
@@ -1078,35 +1078,35 @@ namespace Mypay
 
         public string parse_response_Return(string ResponseJson_str)
         {
-            string strResqult, strResqult2, key, uid ;
+            string strResult, strResult2, key, uid ;
             // 定義變數，用來存放json資料
             var jsonData = JObject.Parse(ResponseJson_str);
             // 將JSON-String資料轉為JSON物件
-            strResqult = jsonData["code"].ToString();
+            strResult = jsonData["code"].ToString();
             // 取出code內的資料
-            strResqult2 = jsonData["msg"].ToString();
+            strResult2 = jsonData["msg"].ToString();
             // 取出msg內的資料
-            if (strResqult == "250")
+            if (strResult == "250")
             {
                 // 反應代碼為250時需取出key和uid
                 key = jsonData["key"].ToString();
                 // 取出key內的資料
                 uid = jsonData["uid"].ToString();
                 // 取出uid內的值
-                return strResqult + "/" + strResqult2 + "/" + key + "/" + uid;
+                return strResult + "/" + strResult2 + "/" + key + "/" + uid;
             }
-            else if (strResqult == "B200")
+            else if (strResult == "B200")
             {
                 // 反應代碼為B200時需取出key和refund_uid
                  key = jsonData["key"].ToString();
                 // 取出key內的資料
                 uid = jsonData["row_data"]["refund_uid"].ToString();
-                 return strResqult + "/" + strResqult2 + "/" + key + "/" + uid;
+                 return strResult + "/" + strResult2 + "/" + key + "/" + uid;
             }
             else
             {
                 // 若反應代碼為其他值則取code、msg
-                return strResqult + "/" + strResqult2 + "" ;
+                return strResult + "/" + strResult2 + "" ;
             }
         }
     }
