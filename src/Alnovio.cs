@@ -108,7 +108,6 @@ namespace Mypay
                                                            // '要傳送的參數存在postParams中
                 postParams["service"] = dataurlencode2;
                 postParams["encry_data"] = dataurlencode;
-                var signature = string.Empty;
 
                 string param = string.Empty;
                 //組合要傳送的參數
@@ -128,7 +127,7 @@ namespace Mypay
                 using (var responseStreamReader = new StreamReader(response.GetResponseStream(), Encoding.GetEncoding("UTF-8")))
                     responseStr = responseStreamReader.ReadToEnd();
 
-                post_result = parse_response_Return(responseStr) + "";
+                post_result = parse_response_Return(responseStr);
             }
             catch (Exception ex) {
                 post_result = "XXXX";
@@ -210,7 +209,6 @@ namespace Mypay
                 // '要傳送的參數存在postParams中
                 postParams["service"] = dataurlencode2;
                 postParams["encry_data"] = dataurlencode;
-                var signature = string.Empty;
                 string param = string.Empty;
 
                 //組合要傳送的參數
@@ -230,7 +228,7 @@ namespace Mypay
                 using (var responseStreamReader = new StreamReader(response.GetResponseStream(), Encoding.GetEncoding("UTF-8")))
                     responseStr = responseStreamReader.ReadToEnd();
 
-                post_result = parse_response_Return(responseStr) + "";
+                post_result = parse_response_Return(responseStr);
             }
             catch (Exception ex) {
                 post_result = "XXXX";
@@ -313,7 +311,6 @@ namespace Mypay
                 }
                 postParams["service"] = dataurlencode2;
                 postParams["encry_data"] = dataurlencode;
-                var signature = string.Empty;
                 string param = string.Empty;
 
                 //組合要傳送的參數
@@ -333,7 +330,7 @@ namespace Mypay
                 using (var responseStreamReader = new StreamReader(response.GetResponseStream(), Encoding.GetEncoding("UTF-8")))
                     responseStr = responseStreamReader.ReadToEnd();
 
-                post_result = parse_response_Return(responseStr) + "";
+                post_result = parse_response_Return(responseStr);
             }
             catch (Exception ex) {
                 post_result = "XXXX";
@@ -414,7 +411,6 @@ namespace Mypay
                 // '要傳送的參數存在postParams中
                 postParams["service"] = dataurlencode2;
                 postParams["encry_data"] = dataurlencode;
-                var signature = string.Empty;
                 string param = string.Empty;
 
                 //組合要傳送的參數
@@ -434,7 +430,7 @@ namespace Mypay
                 using (var responseStreamReader = new StreamReader(response.GetResponseStream(), Encoding.GetEncoding("UTF-8")))
                     responseStr = responseStreamReader.ReadToEnd();
 
-                post_result  = parse_response_Return(responseStr) + "";
+                post_result  = parse_response_Return(responseStr);
             }
             catch (Exception ex) {
                 post_result = ex.Message;
@@ -518,7 +514,6 @@ namespace Mypay
                 // '要傳送的參數存在postParams中
                 postParams["service"] = dataurlencode2;
                 postParams["encry_data"] = dataurlencode;
-                var signature = string.Empty;
 
                 string param = string.Empty;
                 //組合要傳送的參數
@@ -538,7 +533,7 @@ namespace Mypay
                 using (var responseStreamReader = new StreamReader(response.GetResponseStream(), Encoding.GetEncoding("UTF-8")))
                     responseStr = responseStreamReader.ReadToEnd();
 
-                post_result = parse_response_Return(responseStr) + "";
+                post_result = parse_response_Return(responseStr);
             }
             catch (Exception ex) {
                 post_result = "XXXX";
@@ -624,7 +619,6 @@ namespace Mypay
                                                            // '要傳送的參數存在postParams中
                 postParams["service"] = dataurlencode2;
                 postParams["encry_data"] = dataurlencode;
-                var signature = string.Empty;
 
                 string param = string.Empty;
                 //組合要傳送的參數
@@ -644,7 +638,7 @@ namespace Mypay
                 using (var responseStreamReader = new StreamReader(response.GetResponseStream(), Encoding.GetEncoding("UTF-8")))
                     responseStr = responseStreamReader.ReadToEnd();
 
-                post_result = parse_response_Return(responseStr) + "";
+                post_result = parse_response_Return(responseStr);
             }
             catch (Exception ex) {
                 post_result = "XXXX";
@@ -729,7 +723,6 @@ namespace Mypay
                                                            // '要傳送的參數存在postParams中
                 postParams["service"] = dataurlencode2;
                 postParams["encry_data"] = dataurlencode;
-                var signature = string.Empty;
                 string param = string.Empty;
                 //組合要傳送的參數
                 if (postParams.Count > 0)
@@ -748,7 +741,7 @@ namespace Mypay
                 using (var responseStreamReader = new StreamReader(response.GetResponseStream(), Encoding.GetEncoding("UTF-8")))
                     responseStr = responseStreamReader.ReadToEnd();
 
-                post_result = parse_response_Return(responseStr) + "";
+                post_result = parse_response_Return(responseStr);
             }
             catch (Exception ex) {
                 post_result = "XXXX";
@@ -834,7 +827,6 @@ namespace Mypay
                 }
                 postParams["service"] = dataurlencode2;
                 postParams["encry_data"] = dataurlencode;
-                var signature = string.Empty;
                 string param = string.Empty;
                 //組合要傳送的參數
                 if (postParams.Count > 0)
@@ -853,7 +845,7 @@ namespace Mypay
                 using (var responseStreamReader = new StreamReader(response.GetResponseStream(), Encoding.GetEncoding("UTF-8")))
                     responseStr = responseStreamReader.ReadToEnd();
 
-                post_result = parse_response_Return(responseStr) + "";
+                post_result = parse_response_Return(responseStr);
             }
             catch (Exception ex) {
                 post_result = "XXXX";
@@ -934,7 +926,6 @@ namespace Mypay
                                                            // '要傳送的參數存在postParams中
                 postParams["service"] = dataurlencode2;
                 postParams["encry_data"] = dataurlencode;
-                var signature = string.Empty;
                 string param = string.Empty;
                 //組合要傳送的參數
                 if (postParams.Count > 0)
@@ -1106,7 +1097,7 @@ namespace Mypay
             else
             {
                 // 若反應代碼為其他值則取code、msg
-                return strResult + "/" + strResult2 + "" ;
+                return strResult + "/" + strResult2;
             }
         }
     }
